@@ -596,7 +596,7 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
+          RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\Installation");
           registryKey.SetValue("InstallSource", (object) value);
           registryKey.Close();
         }
@@ -1246,7 +1246,8 @@ namespace Cyvitix.Base
     public void SetFeatureHelpReadState(string topicID)
     {
       FeatureStatInfo featureStatInfo = (FeatureStatInfo) null;
-      // An unknown topic is ignored. Only topics loaded from the registry can be marked read.
+      // An unknown topic is ignored. Only topics counted or loaded from the registry can be marked
+      // read.
       if (!this.m_FeatureStatInfo.ContainsKey(topicID))
         return;
       featureStatInfo = this.m_FeatureStatInfo[topicID];
@@ -1266,7 +1267,10 @@ namespace Cyvitix.Base
       if (this.m_FeatureStatInfo.ContainsKey(topicID))
         featureStatInfo = this.m_FeatureStatInfo[topicID];
       else
+      {
         featureStatInfo = new FeatureStatInfo(topicID);
+        this.m_FeatureStatInfo.Add(featureStatInfo.TopicID, featureStatInfo);
+      }
       ++featureStatInfo.UsageCount;
       this.PackFeatureStats();
     }
