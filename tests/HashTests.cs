@@ -1,3 +1,4 @@
+using System.IO;
 using Cyvitix.Base;
 using Xunit;
 
@@ -5,11 +6,26 @@ namespace Cyvitix.Tests
 {
     public class HashTests
     {
+        private const string AbcSha256 = "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad";
+
         [Fact]
-        public void VerifyHashMatchesKnownSha256()
+        public void VerifyHashMatchesKnownSha256InEitherCase()
         {
-            Assert.True(Hash.VerifyHash("abc", "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad"));
-            Assert.False(Hash.VerifyHash("abd", "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad"));
+            Assert.True(Hash.VerifyHash("abc", AbcSha256));
+            Assert.True(Hash.VerifyHash("abc", AbcSha256.ToUpperInvariant()));
+            Assert.False(Hash.VerifyHash("abd", AbcSha256));
+        }
+
+        [Fact]
+        public void CheckSumFoldsTheFileHash()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "abc");
+
+            // The eight little-endian words of the SHA-256 of "abc", XOR-ed together.
+            Assert.Equal(0x5B4A9249u, Utils.CalculateCheckSum(path));
+            File.Delete(path);
+            Assert.Equal(0u, Utils.CalculateCheckSum(path));
         }
     }
 }

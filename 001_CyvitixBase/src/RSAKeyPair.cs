@@ -649,7 +649,7 @@ namespace Cyvitix.Base
         /// </summary>
         private int Pack(ref byte[] buf, int pos) 
         {
-            int iPos = 0;
+            int iPos = pos;
             RSAParameters r = this.PrivateKeyParameters;
             byte[] magic = System.Text.Encoding.ASCII.GetBytes("ASER");
             int i = 16; //assembly, type, lenfield, magic, version numbers
@@ -666,14 +666,14 @@ namespace Cyvitix.Base
                 
             if (buf != null) 
             {
-                if (buf.Length < i) 
+                if (buf.Length < i + pos) 
                 {
                     throw new System.ApplicationException("Insufficient space in provided buffer to pack");
                 }
             }
             else 
             {
-                buf = new byte[i];
+                buf = new byte[i + pos];
             }
 
             Buffer.BlockCopy(BitConverter.GetBytes(i), 0, buf, iPos, 4); iPos += 4;

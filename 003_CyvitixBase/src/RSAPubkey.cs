@@ -10,6 +10,7 @@ namespace Cyvitix.Base
     // Note: this instance, once constructed, is not threadsafe, but may be shared between threads with locking
     // Note 2: this instance, once disposed, cannot be reused
 
+    [Serializable()]
     public class RSAPubkey : IDisposable, ISerializable 
     { private const uint i_AssemblyID = 100;
         private const ushort i_TypeID = 1;
