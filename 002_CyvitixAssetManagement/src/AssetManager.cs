@@ -200,58 +200,7 @@ namespace Cyvitix.AssetManagement
             // Asynchronously run Updates and act on news.
             if (File.Exists(strAssetList))
             {
-                // Get local version
-                XmlDocument doc = new XmlDocument();
-                doc.Load(strAssetList);
-                s_Version = ((XmlElement)doc.DocumentElement).GetAttribute("version");
-
-                // Processing the list.
-                XmlNodeList assetTypeNodeList = doc.GetElementsByTagName("ASSET_TYPE");
-
-                foreach (XmlElement xe in assetTypeNodeList)
-                {
-                    AssetType ptype = GetAssetType(xe.GetAttribute("name"));
-                    String parentDir = s_AssetsRoot + GetAssetTypeDirName(ptype);
-                    XmlNodeList groupNodeList = xe.GetElementsByTagName("ASSET_GROUP");
-
-                    if (groupNodeList != null && groupNodeList.Count > 0)
-                    {
-                        foreach (XmlElement group in groupNodeList)
-                        {
-                            try
-                            {
-                                String groupName = group.GetAttribute("name");
-
-                                CreateAssetGroup(group, groupName, ptype, parentDir + groupName + @"\");
-                                XmlNodeList assetList = group.GetElementsByTagName("ASSET");
-
-                                foreach (XmlElement asset in assetList)
-                                {
-                                    GenerateAsset(ptype, groupName, asset, parentDir + groupName + @"\");
-                                }
-                            }
-                            catch (Exception err)
-                            {
-                                AppConfig.Instance.LogError(err, s_Version);
-                            }
-                        }
-                    }
-                    else
-                    {
-                        XmlNodeList assetList = xe.GetElementsByTagName("ASSET");
-                        foreach (XmlElement asset in assetList)
-                        {
-                            try
-                            {
-                                GenerateAsset(ptype, "", asset, parentDir);
-                            }
-                            catch
-                            {
-                                continue;
-                            }
-                        }
-                    }
-                }
+                ProcessAssetList(strAssetList);
 
                 UpdateAssets();
             }
@@ -354,10 +303,68 @@ namespace Cyvitix.AssetManagement
                 fs.Write(fileData, 0, fileData.Length);
                 fs.Close();
                 assetListResponse.Close();
+
+                ProcessAssetList(assetList);
             }
             catch (Exception err)
             {
                 AppConfig.Instance.LogError(err, s_Version);
+            }
+        }
+
+        private void ProcessAssetList(String assetListPath)
+        {
+            // Get local version
+            XmlDocument doc = new XmlDocument();
+            doc.Load(assetListPath);
+            s_Version = ((XmlElement)doc.DocumentElement).GetAttribute("version");
+
+            // Processing the list.
+            XmlNodeList assetTypeNodeList = doc.GetElementsByTagName("ASSET_TYPE");
+
+            foreach (XmlElement xe in assetTypeNodeList)
+            {
+                AssetType ptype = GetAssetType(xe.GetAttribute("name"));
+                String parentDir = s_AssetsRoot + GetAssetTypeDirName(ptype);
+                XmlNodeList groupNodeList = xe.GetElementsByTagName("ASSET_GROUP");
+
+                if (groupNodeList != null && groupNodeList.Count > 0)
+                {
+                    foreach (XmlElement group in groupNodeList)
+                    {
+                        try
+                        {
+                            String groupName = group.GetAttribute("name");
+
+                            ProcessAssetGroup(parentDir + groupName + @"\", groupName, group, ptype);
+                            XmlNodeList assetList = group.GetElementsByTagName("ASSET");
+
+                            foreach (XmlElement asset in assetList)
+                            {
+                                ProcessAsset(asset, ptype, groupName, parentDir);
+                            }
+                        }
+                        catch (Exception err)
+                        {
+                            AppConfig.Instance.LogError(err, s_Version);
+                        }
+                    }
+                }
+                else
+                {
+                    XmlNodeList assetList = xe.GetElementsByTagName("ASSET");
+                    foreach (XmlElement asset in assetList)
+                    {
+                        try
+                        {
+                            ProcessAsset(asset, ptype, "", parentDir);
+                        }
+                        catch
+                        {
+                            continue;
+                        }
+                    }
+                }
             }
         }
 
@@ -375,7 +382,7 @@ namespace Cyvitix.AssetManagement
                     assetInfo = new AssetInfo(groupName, info_ver, thumb_ver, 0);
                     m_VersionDictionary[groupName] = assetInfo;
 
-                    UpdateUILists(group, assetType, groupName, "", true);
+                    UpdateUILists(group, assetType, groupName, groupName, true);
                 }
 
                 if (thumb_ver > assetInfo.ThumbVersion)
@@ -488,7 +495,7 @@ namespace Cyvitix.AssetManagement
                     break;
 
                 case AssetType.Backgrounds:
-                    newAsset = new HelpPanel(asset, assetType, groupName, parentDir);
+                    newAsset = new WindowBackground(asset, assetType, groupName, parentDir);
                     WindowBackground bkg = newAsset as WindowBackground;
                     lst_Backgrounds.Add(bkg);
                     break;
@@ -1292,6 +1299,10 @@ namespace Cyvitix.AssetManagement
         {
             switch (typeName)
             {
+                case "HelpPanels":
+                    return AssetType.HelpPanels;
+                case "Ads":
+                    return AssetType.Ads;
                 case "Backgrounds":
                     return AssetType.Backgrounds;
             }
