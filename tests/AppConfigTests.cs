@@ -47,6 +47,17 @@ namespace Cyvitix.Tests
 
             Config = AppConfig.Instance;
         }
+
+        /// <summary>
+        /// A value as it stands under ...\AppConfig in the registry.
+        /// </summary>
+        public static object RawValue(string name)
+        {
+            RegistryKey key = Registry.CurrentUser.CreateSubKey(AppConfigKey);
+            object value = key.GetValue(name);
+            key.Close();
+            return value;
+        }
     }
 
     public class AppConfigTests : IClassFixture<InstalledAppConfig>
@@ -58,14 +69,6 @@ namespace Cyvitix.Tests
         {
             m_Installed = installed;
             m_Config = installed.Config;
-        }
-
-        private static object RawValue(string name)
-        {
-            RegistryKey key = Registry.CurrentUser.CreateSubKey(InstalledAppConfig.AppConfigKey);
-            object value = key.GetValue(name);
-            key.Close();
-            return value;
         }
 
         private static string ReadShared(string path)
@@ -94,7 +97,7 @@ namespace Cyvitix.Tests
         public void SettingsRoundTripThroughTheRegistry()
         {
             m_Config.AutoUpdate = false;
-            Assert.Equal("False", RawValue("AutoUpdateSet"));
+            Assert.Equal("False", InstalledAppConfig.RawValue("AutoUpdateSet"));
             Assert.False(m_Config.AutoUpdate);
             m_Config.AutoUpdate = true;
             Assert.True(m_Config.AutoUpdate);
@@ -106,14 +109,14 @@ namespace Cyvitix.Tests
             Assert.Equal(new Version(3, 0, 1, 7), m_Config.PendingVersion);
             m_Config.PendingVersion = null;
             Assert.Null(m_Config.PendingVersion);
-            Assert.Null(RawValue("PendingVer"));
+            Assert.Null(InstalledAppConfig.RawValue("PendingVer"));
 
             m_Config.RecentFiles = new List<string> { "/tmp/a.txt", "/tmp/b.txt" };
-            Assert.Equal("/tmp/a.txt|/tmp/b.txt|", RawValue("RecentFiles"));
+            Assert.Equal("/tmp/a.txt|/tmp/b.txt|", InstalledAppConfig.RawValue("RecentFiles"));
             Assert.Equal(new[] { "/tmp/a.txt", "/tmp/b.txt" }, m_Config.RecentFiles);
 
             m_Config.VoiceVolume = 150;
-            Assert.Equal(100, RawValue("VoiceVol"));
+            Assert.Equal(100, InstalledAppConfig.RawValue("VoiceVol"));
             m_Config.VoiceVolume = -5;
             Assert.Equal(0, m_Config.VoiceVolume);
 
@@ -132,12 +135,12 @@ namespace Cyvitix.Tests
             Assert.Equal(8, stats.Length);
             Assert.Equal(BitConverter.ToUInt32(new byte[] { 1, 2, 3, 4 }, 0), BitConverter.ToUInt32(stats, 0));
             Assert.Equal(2u, BitConverter.ToUInt32(stats, 4));
-            Assert.Equal(9, ((byte[])RawValue("FeatureBlock")).Length);
+            Assert.Equal(9, ((byte[])InstalledAppConfig.RawValue("FeatureBlock")).Length);
 
             Assert.False(m_Config.GetFeatureHelpReadState("1.2.3.4"));
             m_Config.SetFeatureHelpReadState("1.2.3.4");
             Assert.True(m_Config.GetFeatureHelpReadState("1.2.3.4"));
-            Assert.Equal(1, ((byte[])RawValue("FeatureBlock"))[8]);
+            Assert.Equal(1, ((byte[])InstalledAppConfig.RawValue("FeatureBlock"))[8]);
 
             Assert.True(m_Config.GetFeatureHelpReadState("9.9.9.9"));
         }
@@ -228,10 +231,10 @@ namespace Cyvitix.Tests
         {
             m_Config.FBConnectData = "fb-token-1234";
             Assert.Equal("fb-token-1234", m_Config.FBConnectData);
-            Assert.DoesNotContain("fb-token", Encoding.ASCII.GetString((byte[])RawValue("ConData_fb")));
+            Assert.DoesNotContain("fb-token", Encoding.ASCII.GetString((byte[])InstalledAppConfig.RawValue("ConData_fb")));
             m_Config.TwitterConnect = "tw-token-5678";
             Assert.Equal("tw-token-5678", m_Config.TwitterConnect);
-            Assert.DoesNotContain("tw-token", Encoding.ASCII.GetString((byte[])RawValue("ConData_tw")));
+            Assert.DoesNotContain("tw-token", Encoding.ASCII.GetString((byte[])InstalledAppConfig.RawValue("ConData_tw")));
 
             m_Config.SetAutoLogin("someone", "secret", null);
             Assert.True(m_Config.AutoLogin);

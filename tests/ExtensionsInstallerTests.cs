@@ -8,14 +8,6 @@ namespace Cyvitix.Tests
 {
     public class ExtensionsInstallerTests
     {
-        private static object InstMon()
-        {
-            RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-            object value = key.GetValue("InstMon");
-            key.Close();
-            return value;
-        }
-
         [Fact]
         public void ImRunsTheInstallMonitorAndRecordsIt()
         {
@@ -24,18 +16,18 @@ namespace Cyvitix.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             try
             {
-                RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
+                RegistryKey key = Registry.CurrentUser.CreateSubKey(InstalledAppConfig.AppConfigKey);
                 key.DeleteValue("InstMon", false);
                 key.Close();
                 ExtensionsInstaller installer = new ExtensionsInstaller();
 
                 installer.StartCoBundle("-im");
-                Assert.Null(InstMon());
+                Assert.Null(InstalledAppConfig.RawValue("InstMon"));
 
                 Directory.CreateDirectory(Path.Combine(data, "Temp"));
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installmon.exe"), Path.Combine(data, "Temp", "installmon.exe"));
                 installer.StartCoBundle("-im");
-                Assert.Equal(1, InstMon());
+                Assert.Equal(1, InstalledAppConfig.RawValue("InstMon"));
             }
             finally
             {
