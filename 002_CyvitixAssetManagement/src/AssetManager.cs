@@ -272,6 +272,7 @@ namespace Cyvitix.AssetManagement
                 if (errCode != null)
                 {
                     AppConfig.Instance.WriteLog("ERROR: Downloading Asset List - " + errCode);
+                    assetListResponse.Close();
                     return;
                 }
 
@@ -285,6 +286,7 @@ namespace Cyvitix.AssetManagement
                 if (fileSize <= 0)
                 {
                     AppConfig.Instance.WriteLog("ERROR: - server error returning AssetList. Content Length is zero.");
+                    assetListResponse.Close();
                     return;
                 }
 
@@ -305,6 +307,7 @@ namespace Cyvitix.AssetManagement
                 assetListResponse.Close();
 
                 ProcessAssetList(assetList);
+                RemoveObsoleteAssets();
             }
             catch (Exception err)
             {
@@ -651,6 +654,7 @@ namespace Cyvitix.AssetManagement
 
             if (errCode != null)
             {
+                thumbResponse.Close();
                 return;
             }
 
@@ -815,15 +819,15 @@ namespace Cyvitix.AssetManagement
                         break;
                 }
 
-                switch (xe.GetAttribute("license_level"))
+                switch (xe.GetAttribute("lic_level"))
                 {
-                    case "AA":
+                    case "AvailableToAll":
                         asset.LicenseLevel = LicenseType.AvailableToAll;
                         break;
-                    case "AF":
+                    case "AvailableToFans":
                         asset.LicenseLevel = LicenseType.AvailableToFans;
                         break;
-                    case "AP":
+                    case "AvailableToPremium":
                         asset.LicenseLevel = LicenseType.AvailableToPremium;
                         break;
                 }
@@ -858,6 +862,14 @@ namespace Cyvitix.AssetManagement
             List<AssetGroup> grps = new List<AssetGroup>();
             List<Asset> assets = new List<Asset>();
             Dictionary<string, string> inets = new Dictionary<string, string>();
+
+            // Everything the saved list still names.
+            XmlDocument doc = new XmlDocument();
+            doc.Load(s_AssetsRoot + "AssetList.xml");
+            foreach (XmlElement xe in doc.GetElementsByTagName("ASSET"))
+                inets[xe.GetAttribute("id")] = xe.GetAttribute("id");
+            foreach (XmlElement xe in doc.GetElementsByTagName("ASSET_GROUP"))
+                inets[xe.GetAttribute("name")] = xe.GetAttribute("name");
 
             assets.Clear();
             lock (m_HelpPanels)
@@ -902,6 +914,28 @@ namespace Cyvitix.AssetManagement
             {
                 lst_AdGroups.Remove(g);
                 DeleteGroupDataFromDisk(Path.GetDirectoryName(g.ThumbnailPath));
+            }
+
+            // Ads that a remaining group no longer holds.
+            lock (lst_AdGroups)
+            {
+                foreach (AdGroup g in lst_AdGroups)
+                {
+                    assets.Clear();
+                    lock (g.Ads)
+                    {
+                        foreach (Ad a in g.Ads)
+                        {
+                            if (!inets.ContainsKey(a.ID))
+                                assets.Add(a);
+                        }
+                    }
+                    foreach (Ad a in assets)
+                    {
+                        g.RemoveAd(a.ID);
+                        DeleteAssetDataFromDisk(a);
+                    }
+                }
             }
         }
 
