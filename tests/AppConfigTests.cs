@@ -224,6 +224,11 @@ namespace Cyvitix.Tests
             Assert.Equal("TRUE", report.Critical);
             Assert.Contains("CRITICAL_ERROR: ApplicationException - terminating " + run, report.Body);
             Assert.False(reports.TryTake(out report, 500));
+
+            // Each answer is read, so reports keep going out past the connection limit.
+            m_Config.LogError(new InvalidOperationException("third " + run));
+            Assert.True(reports.TryTake(out report, 10000));
+            Assert.Contains("third " + run, report.Body);
         }
 
         [Fact]

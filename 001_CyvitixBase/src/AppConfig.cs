@@ -1116,9 +1116,9 @@ namespace Cyvitix.Base
         Stream requestStream = request.GetRequestStream();
         requestStream.Write(bytes, 0, bytes.Length);
         requestStream.Close();
-        // The key is recorded only after the body is fully written. Any failure before this point
-        // leaves it unrecorded, so the same error may be sent again later. The response is never
-        // read.
+        request.GetResponse().Close();
+        // The key is recorded only after the server has answered. Any failure before this point
+        // leaves it unrecorded, so the same error may be sent again later.
         lock ((object) this.m_SentErrorList)
           this.m_SentErrorList[key] = str;
         // Persisting here lets the constructor reload the list, so a report is not re-sent after a
@@ -1132,8 +1132,9 @@ namespace Cyvitix.Base
 
     private void SaveSentErrorLog()
     {
-      // Runs under m_Lock while the dictionary is being enumerated.
+      // Runs under m_Lock and the dictionary's own lock while the dictionary is being enumerated.
       lock (AppConfig.m_Lock)
+      lock ((object) this.m_SentErrorList)
       {
         MemoryStream memoryStream = new MemoryStream();
         BinaryWriter writer = new BinaryWriter((Stream) memoryStream, Encoding.UTF8);
