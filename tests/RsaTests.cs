@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Cryptography;
 using Cyvitix.Base;
 using Xunit;
 
@@ -11,6 +12,7 @@ namespace Cyvitix.Tests
     {
         private static readonly RSAKeyPair s_Pair = new RSAKeyPair();
         private static readonly byte[] s_Data = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+        private static readonly RSAParameters s_Key2048 = new RSACryptoServiceProvider(2048).ExportParameters(true);
 
         private static T FormatterRoundTrip<T>(T value)
         {
@@ -30,6 +32,16 @@ namespace Cyvitix.Tests
 
             Assert.Equal(3 * 128, encrypted.Length);
             Assert.Equal(s_Data, s_Pair.Decrypt(encrypted, 0, encrypted.Length));
+
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+            rsa.ImportParameters(s_Pair.PublicKeyParameters);
+            encrypted = new RSAPubkey(rsa.ToXmlString(false)).Encrypt(s_Data, 0, s_Data.Length);
+            Assert.Equal(s_Data, s_Pair.Decrypt(encrypted, 0, encrypted.Length));
+
+            RSAKeyPair pair2048 = new RSAKeyPair(s_Key2048);
+            encrypted = pair2048.PublicKey.Encrypt(s_Data, 0, s_Data.Length);
+            Assert.Equal(2 * 256, encrypted.Length);
+            Assert.Equal(s_Data, pair2048.Decrypt(encrypted, 0, encrypted.Length));
         }
 
         [Fact]
@@ -66,6 +78,8 @@ namespace Cyvitix.Tests
             Assert.Equal(s_Data, pair.Decrypt(s_Pair.PublicKey.Encrypt(s_Data, 0, s_Data.Length), 0, 3 * 128));
 
             Assert.True(FormatterRoundTrip(s_Pair.PublicKey).Equals(s_Pair));
+            RSAPubkey publicKey2048 = new RSAPubkey(s_Key2048);
+            Assert.True(FormatterRoundTrip(publicKey2048).Equals(publicKey2048));
         }
 
         [Fact]

@@ -424,16 +424,18 @@ namespace Cyvitix.Base
                 throw new ArgumentOutOfRangeException("startpos and len do not specify a valid range in the input data buffer");
             }
 
-            if (len % 128 != 0)
+            int iBlockSize = m_RSA.KeySize / 8;
+
+            if (len % iBlockSize != 0)
             {
                 throw new ASSecurityException("The length of data to decrypt is not a multiple of the Assymetric block size!");
             }
 
-            int istop = (len / 128) - 1; //128 bytes = assymetric block size. Every full block 
-                                         //decrypts to 117 bytes, which is used to check integrity 
+            int istop = (len / iBlockSize) - 1; //iBlockSize = assymetric block size (128 bytes for 1024 bits). Every full block 
+                                         //decrypts to iBlockSize - 11 bytes, which is used to check integrity 
                                          //of the decrypted data.
 
-            int endpos = (startpos + (128*istop));
+            int endpos = (startpos + (iBlockSize*istop));
             byte[] endret = null;
             byte[] ret = null;
             int ipos = 0;
@@ -441,27 +443,32 @@ namespace Cyvitix.Base
 
             lock (this)
             {
-                Buffer.BlockCopy(data, endpos, m_TmpBuf, 0, 128);
+                if (m_TmpBuf.Length != iBlockSize)
+                {
+                    m_TmpBuf = new byte[iBlockSize];
+                }
+
+                Buffer.BlockCopy(data, endpos, m_TmpBuf, 0, iBlockSize);
                 endret = m_RSA.Decrypt(m_TmpBuf, false);
 
-                iLen = (istop * 117) + (endret == null ? 0 : endret.Length);
+                iLen = (istop * (iBlockSize - 11)) + (endret == null ? 0 : endret.Length);
                 ret = new byte[iLen];
-                len -= 128;
+                len -= iBlockSize;
 
-                while (len >= 128)
+                while (len >= iBlockSize)
                 {
-                    Buffer.BlockCopy(data, startpos, m_TmpBuf, 0, 128);
-                    startpos += 128;
-                    len -= 128;
+                    Buffer.BlockCopy(data, startpos, m_TmpBuf, 0, iBlockSize);
+                    startpos += iBlockSize;
+                    len -= iBlockSize;
 
                     byte[] tmp = m_RSA.Decrypt(m_TmpBuf, false);
-                    if (tmp.Length != 117)
+                    if (tmp.Length != iBlockSize - 11)
                     {
                         throw new ASSecurityException("Bug check failed - decrypted block size different from that expected");
                     }
 
-                    Buffer.BlockCopy(tmp, 0, ret, ipos, 117);
-                    ipos += 117;
+                    Buffer.BlockCopy(tmp, 0, ret, ipos, tmp.Length);
+                    ipos += tmp.Length;
                 }
             }
 
@@ -587,7 +594,7 @@ namespace Cyvitix.Base
             byte[] src = m_RSA.ExportParameters(false).Modulus;
             byte[] dst = null;
 
-            if (obj is RSAKeyPair) 
+            if (obj is RSAKeyPair && ((RSAKeyPair)obj).m_RSA != null) 
                 dst = ((RSAKeyPair)obj).PublicKeyParameters.Modulus;
             else if (obj is RSAPubkey)
                 dst = ((RSAPubkey)obj).Key.Modulus;

@@ -35,6 +35,7 @@ namespace Cyvitix.Base
         { m_RSA = new RSACryptoServiceProvider();
             m_RSA.FromXmlString(xmlKeyString);
             m_Pubkey = m_RSA.ExportParameters(false);
+            m_TmpBuf = new byte[m_RSA.KeySize / 8 - 11];
         }
 
         protected RSAPubkey(SerializationInfo info, StreamingContext context)
@@ -54,9 +55,11 @@ namespace Cyvitix.Base
                 m_Pubkey.Exponent = null;
             }
 
-            if (carray[pos] > 0)
+            // the modulus is the last component, so its length is what remains; its length byte
+            // wraps for keys of 2048 bits or more
+            if (carray.Length - pos > 1)
             {
-                sarray = new byte[ carray[pos++] ];
+                sarray = new byte[ carray.Length - ++pos ];
                 Buffer.BlockCopy(carray, pos, sarray, 0, sarray.Length);
                 m_Pubkey.Modulus = sarray;
                 pos += sarray.Length;
@@ -107,35 +110,37 @@ namespace Cyvitix.Base
                 // note that the length of the data is longer after the encryption occurs
                 // according to the maximum block size rules defined in RSACryptoServiceProvider
 
-                m_TmpBuf = new byte[117];
+                m_TmpBuf = new byte[m_RSA.KeySize / 8 - 11];
             }
 
-            int nblock = (len / 117) + ((len % 117 > 0) ? (1) : (0));
-            int outSize = nblock * 128;
+            int iBlockSize = m_RSA.KeySize / 8;     // 128 bytes for 1024 bits
+            int iDataSize = iBlockSize - 11;        // PKCS#1 v1.5 padding takes 11 bytes of each block
+            int nblock = (len / iDataSize) + ((len % iDataSize > 0) ? (1) : (0));
+            int outSize = nblock * iBlockSize;
             byte[] outbuf = new byte[ outSize ];
             int outPos = 0;
 
             lock (this)
             {
-               while (len >= 117)
-               { Buffer.BlockCopy(data, startpos, m_TmpBuf, 0, 117);
-                    startpos += 117;
-                    len -= 117;
+               while (len >= iDataSize)
+               { Buffer.BlockCopy(data, startpos, m_TmpBuf, 0, iDataSize);
+                    startpos += iDataSize;
+                    len -= iDataSize;
 
                     enc = m_RSA.Encrypt(m_TmpBuf, false);
-                    if (enc.Length != 128) throw new ASSecurityException("Bug check failed - encrypted block size different from that expected");
+                    if (enc.Length != iBlockSize) throw new ASSecurityException("Bug check failed - encrypted block size different from that expected");
 
-                    Buffer.BlockCopy(enc, 0, outbuf, outPos, 128);
-                    outPos += 128;
+                    Buffer.BlockCopy(enc, 0, outbuf, outPos, iBlockSize);
+                    outPos += iBlockSize;
                 }
             }
-            // must also encrypt the last block if it is not 117 bytes
+            // must also encrypt the last block if it is not iDataSize bytes
             if (len > 0)
             { byte[] edata = new byte[ len ];
                 Buffer.BlockCopy(data, startpos, edata, 0, len);
                 byte[] fenc = m_RSA.Encrypt(edata, false);
-                if (fenc.Length != 128) throw new ASSecurityException("Bug check failed - encrypted block size different from that expected");
-                Buffer.BlockCopy(fenc, 0, outbuf, outPos, 128);
+                if (fenc.Length != iBlockSize) throw new ASSecurityException("Bug check failed - encrypted block size different from that expected");
+                Buffer.BlockCopy(fenc, 0, outbuf, outPos, iBlockSize);
             }
 
             return outbuf;
@@ -153,7 +158,7 @@ namespace Cyvitix.Base
                 // note that the length of the data is longer after the encryption occurs
                 // according to the maximum block size rules defined in RSACryptoServiceProvider
 
-                m_TmpBuf = new byte[117];
+                m_TmpBuf = new byte[m_RSA.KeySize / 8 - 11];
             }
 
             return m_RSA.VerifyData(data, "MD5", signature);
@@ -171,7 +176,7 @@ namespace Cyvitix.Base
                 // note that the length of the data is longer after the encryption occurs
                 // according to the maximum block size rules defined in RSACryptoServiceProvider
 
-                m_TmpBuf = new byte[117];
+                m_TmpBuf = new byte[m_RSA.KeySize / 8 - 11];
             }
 
             byte[] dubytes = new byte[len];
@@ -272,9 +277,9 @@ namespace Cyvitix.Base
             byte[] modulus = m_Pubkey.Modulus;
             int outlen = 16;  // pack length - 4, tag - 4, assyid - 4, type id - 2, version - 2
             outlen += 4;        // length of exponent
-            outlen += exponent.Length;
+            outlen += exponent == null ? 0 : exponent.Length;
             outlen += 4;
-            outlen += modulus.Length;
+            outlen += modulus == null ? 0 : modulus.Length;
             if (buf != null)
             {
                 if (buf.Length < outlen + pos) throw new ApplicationException("Insufficient space in provided buffer to pack");
