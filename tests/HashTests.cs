@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using Cyvitix.Base;
 using Xunit;
 
@@ -14,6 +17,13 @@ namespace Cyvitix.Tests
             Assert.True(Hash.VerifyHash("abc", AbcSha256));
             Assert.True(Hash.VerifyHash("abc", AbcSha256.ToUpperInvariant()));
             Assert.False(Hash.VerifyHash("abd", AbcSha256));
+
+            // Callers on many threads at once each get their own input's hash.
+            byte[][] inputs = Enumerable.Range(0, 4000).Select(i => Encoding.UTF8.GetBytes("input " + i)).ToArray();
+            SHA256 own = SHA256.Create();
+            byte[][] expected = inputs.Select(own.ComputeHash).ToArray();
+            Assert.True(Enumerable.Range(0, inputs.Length).AsParallel().WithDegreeOfParallelism(8)
+                .All(i => Hash.ComputeHash(inputs[i]).SequenceEqual(expected[i])));
         }
 
         [Fact]

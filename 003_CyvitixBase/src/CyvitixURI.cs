@@ -18,7 +18,7 @@ namespace Cyvitix.Base
             string path,
             string itemID)
         {
-            if (path[path.Length - 1] != '/')
+            if (string.IsNullOrEmpty(path) || path[path.Length - 1] != '/')
                 path += '/';
 
             // The trailing slash is added before the leading one is stripped, so "/" becomes ""

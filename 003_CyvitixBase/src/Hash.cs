@@ -15,8 +15,8 @@ namespace Cyvitix.Base
         private static SHA256Managed m_Alg;
 
         /// <summary>
-        /// A single shared algorithm instance is used by every call with no locking, so concurrent
-        /// calls share its state.
+        /// A single shared algorithm instance is used by every call; each call locks it, as
+        /// concurrent calls would otherwise share its state.
         /// </summary>
         static Hash()
         {
@@ -35,23 +35,23 @@ namespace Cyvitix.Base
 
         public static byte[] ComputeHash(byte[] data)
         {
-            return m_Alg.ComputeHash(data);
+            lock (m_Alg) return m_Alg.ComputeHash(data);
         }
 
         public static byte[] ComputeHash(byte[] data, int start, int len)
         {
-            return m_Alg.ComputeHash(data, start, len);
+            lock (m_Alg) return m_Alg.ComputeHash(data, start, len);
         }
 
         public static byte[] ComputeHash(Stream strm)
         {
-            return m_Alg.ComputeHash(strm);
+            lock (m_Alg) return m_Alg.ComputeHash(strm);
         }
 
         private static string GetHash(string input)
         {
             // Convert the input string to a byte array and compute the hash.
-            byte[] data =  m_Alg.ComputeHash(System.Text.Encoding.UTF8.GetBytes(input));
+            byte[] data =  ComputeHash(System.Text.Encoding.UTF8.GetBytes(input));
 
             // Create a new Stringbuilder to collect the bytes
             // and create a string.

@@ -608,11 +608,12 @@ namespace Cyvitix.Base
         /// </summary>
         public static BitmapImage ExtractThumbnail(string path, short width, short height)
         {
+            FileStream stream = null;
             try
             {
                 BitmapImage bmi = new BitmapImage();
                 bmi.BeginInit();
-                bmi.StreamSource = new FileStream(path, FileMode.Open, FileAccess.Read);
+                bmi.StreamSource = stream = new FileStream(path, FileMode.Open, FileAccess.Read);
                 if (width != 0 && height != 0)
                 {
                     bmi.DecodePixelWidth = width;
@@ -623,13 +624,15 @@ namespace Cyvitix.Base
                 bmi.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
                 bmi.EndInit();
                 bmi.Freeze();
-                // Only reached on success; if loading throws, the stream is left open.
                 bmi.StreamSource.Close();
                 bmi.StreamSource.Dispose();
                 return bmi;
             }
             catch
             {
+                // If loading throws, the stream is closed here.
+                if (stream != null)
+                    stream.Close();
                 return null;
             }
         }
