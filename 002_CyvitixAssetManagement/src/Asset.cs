@@ -258,7 +258,7 @@ namespace Cyvitix.AssetManagement
                 if (i_AmountDownloaded > 0)
                 {
                     TimeSpan dt = DateTime.UtcNow - dt_DownloadStartTime;
-                    d_Rate = i_AmountDownloaded/1024/ dt.TotalSeconds;
+                    d_Rate = i_AmountDownloaded/1024.0/ dt.TotalSeconds;
                     return d_Rate.ToString("N1") + "KBps";
                 }
                  else return "0KBps"; 
@@ -275,7 +275,7 @@ namespace Cyvitix.AssetManagement
                     double kbRemaining = (double)(i_TotalDownloadSize - i_AmountDownloaded)/1024.0;
                     double seconds = kbRemaining / d_Rate; 
                     TimeSpan timeComplete = TimeSpan.FromSeconds(seconds);
-                    return timeComplete.Minutes + "min " + timeComplete.Seconds + "sec";
+                    return (int)timeComplete.TotalMinutes + "min " + timeComplete.Seconds + "sec";
                 }
                 else return "Calculating.."; 
             }

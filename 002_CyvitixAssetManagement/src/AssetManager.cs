@@ -262,17 +262,18 @@ namespace Cyvitix.AssetManagement
 
         private void GetAssetList()
         {
+            WebResponse assetListResponse = null;
+
             try
             {
                 HttpWebRequest assetListRequest = (HttpWebRequest)WebRequest.Create("http://www.assetserver.example/AssetManager/ListAssets.aspx");
                 assetListRequest.Method = "GET";
-                WebResponse assetListResponse = assetListRequest.GetResponse();
+                assetListResponse = assetListRequest.GetResponse();
                 String errCode = assetListResponse.Headers["ERR_CODE"];
 
                 if (errCode != null)
                 {
                     AppConfig.Instance.WriteLog("ERROR: Downloading Asset List - " + errCode);
-                    assetListResponse.Close();
                     return;
                 }
 
@@ -286,7 +287,6 @@ namespace Cyvitix.AssetManagement
                 if (fileSize <= 0)
                 {
                     AppConfig.Instance.WriteLog("ERROR: - server error returning AssetList. Content Length is zero.");
-                    assetListResponse.Close();
                     return;
                 }
 
@@ -296,6 +296,7 @@ namespace Cyvitix.AssetManagement
                 while (download < fileSize)
                 {
                     read = srcStream.Read(fileData, download, fileSize - download);
+                    if (read == 0) throw new EndOfStreamException();
                     download += read;
                 }
 
@@ -312,6 +313,11 @@ namespace Cyvitix.AssetManagement
             catch (Exception err)
             {
                 AppConfig.Instance.LogError(err, s_Version);
+            }
+            finally
+            {
+                if (assetListResponse != null)
+                    assetListResponse.Close();
             }
         }
 
@@ -383,7 +389,8 @@ namespace Cyvitix.AssetManagement
                 if (info_ver > assetInfo.InfoVersion)
                 {
                     assetInfo = new AssetInfo(groupName, info_ver, thumb_ver, 0);
-                    m_VersionDictionary[groupName] = assetInfo;
+                    lock (m_VersionDictionary)
+                        m_VersionDictionary[groupName] = assetInfo;
 
                     UpdateUILists(group, assetType, groupName, groupName, true);
                 }
@@ -419,7 +426,8 @@ namespace Cyvitix.AssetManagement
                 if (info_ver > assetInfo.InfoVersion)
                 {
                     assetInfo = new AssetInfo(id, info_ver, thumb_ver, data_ver);
-                    m_VersionDictionary[id] = assetInfo;
+                    lock (m_VersionDictionary)
+                        m_VersionDictionary[id] = assetInfo;
 
                     UpdateUILists(asset, assetType, groupName, id, false);
                 }
@@ -479,7 +487,8 @@ namespace Cyvitix.AssetManagement
             }
 
             AssetInfo info = new AssetInfo(assetGroup.Name, assetGroup.InfoVersion, assetGroup.ThumbVersion, 0);
-            m_VersionDictionary.Add(groupName, info);
+            lock (m_VersionDictionary)
+                m_VersionDictionary.Add(groupName, info);
         }
 
         private void GenerateAsset(AssetType assetType, String groupName, XmlElement asset, String parentDir)
@@ -532,7 +541,8 @@ namespace Cyvitix.AssetManagement
 
             AssetInfo info = new AssetInfo(newAsset.ID, newAsset.AssetInfoVersion,
                     newAsset.AssetThumbVersion, newAsset.AssetDataVersion);
-            m_VersionDictionary[newAsset.ID] = info;
+            lock (m_VersionDictionary)
+                m_VersionDictionary[newAsset.ID] = info;
         }
 
         private void AddToDownloadList(String id, String group, AssetType type, String thumbPath, String thumbUrl, int thumbVer, Object tag)
@@ -650,38 +660,49 @@ namespace Cyvitix.AssetManagement
             thumbRequest.Headers.Add("THUMB_EXT", ext);
 
             WebResponse thumbResponse = thumbRequest.GetResponse();
-            String errCode = thumbResponse.Headers["ERR_CODE"];
 
-            if (errCode != null)
+            try
+            {
+                String errCode = thumbResponse.Headers["ERR_CODE"];
+
+                if (errCode != null)
+                {
+                    return;
+                }
+
+                // Copy Data
+                int fileSize = (int)thumbResponse.ContentLength,
+                download = 0;
+                byte[] fileData = new byte[fileSize];
+
+                Stream srcStream = thumbResponse.GetResponseStream();
+                int read;
+
+                while (download < fileSize)
+                {
+                    read = srcStream.Read(fileData, download, fileSize - download);
+                    if (read == 0) throw new EndOfStreamException();
+                    download += read;
+                }
+                srcStream.Close();
+
+                FileStream fs = File.Create(thumbPath);
+                fs.Write(fileData, 0, fileData.Length);
+                fs.Close();
+
+                thumbResponse.Close();
+            }
+            finally
             {
                 thumbResponse.Close();
-                return;
             }
-
-            // Copy Data
-            int fileSize = (int)thumbResponse.ContentLength,
-            download = 0;
-            byte[] fileData = new byte[fileSize];
-
-            Stream srcStream = thumbResponse.GetResponseStream();
-            int read;
-
-            while (download < fileSize)
-            {
-                read = srcStream.Read(fileData, download, fileSize - download);
-                download += read;
-            }
-            srcStream.Close();
-
-            FileStream fs = File.Create(thumbPath);
-            fs.Write(fileData, 0, fileData.Length);
-            fs.Close();
-
-            thumbResponse.Close();
 
             // Update Version list
-            AssetInfo assetInfo = m_VersionDictionary[id];
-            m_VersionDictionary[id] = new AssetInfo(id, assetInfo.InfoVersion, thumbVersion, assetInfo.ContentVersion);
+            lock (m_VersionDictionary)
+            {
+                AssetInfo assetInfo = m_VersionDictionary[id];
+                m_VersionDictionary[id] = new AssetInfo(id, assetInfo.InfoVersion, thumbVersion, assetInfo.ContentVersion);
+            }
         }
         
         internal void GetThumbnail(Asset asset)
@@ -968,6 +989,7 @@ namespace Cyvitix.AssetManagement
                 }
 
                 asset.IsDownloading = true;
+                WebResponse downResponse = null;
                 
                 try
                 {
@@ -983,7 +1005,7 @@ namespace Cyvitix.AssetManagement
 
                     asset.DownloadStartTime = DateTime.UtcNow;
 
-                    WebResponse downResponse = customRequest.GetResponse();
+                    downResponse = customRequest.GetResponse();
                     int fileSize = (int)downResponse.ContentLength,
                         download = 0,
                         fetch;
@@ -999,6 +1021,7 @@ namespace Cyvitix.AssetManagement
                         {
                             fetch = fileSize - download;
                             int read = srcStream.Read(fileData, download, fetch > 1024 ? 1024 : fetch);
+                            if (read == 0) throw new EndOfStreamException();
                             download += read;
 
                             asset.DownloadAmount = download;
@@ -1027,7 +1050,7 @@ namespace Cyvitix.AssetManagement
 
                         if (asset.Extension == ".ppa")
                         {
-                            UnpackAssetFile(asset);
+                            UnpackAssetFile(asset, lowRes);
                         }
 
                         if (lowRes)
@@ -1046,12 +1069,14 @@ namespace Cyvitix.AssetManagement
                 }
                 finally
                 {
+                    if (downResponse != null)
+                        downResponse.Close();
                     asset.IsDownloading = false;
                 }
             }
         }
 
-        public bool UnpackAssetFile(Asset asset)
+        public bool UnpackAssetFile(Asset asset, bool lowRes = false)
         {
             FileStream fs = null;
 
@@ -1076,7 +1101,7 @@ namespace Cyvitix.AssetManagement
 
 
 
-                String assetPath = asset.AssetFilePath;
+                String assetPath = lowRes ? asset.LowResAssetFilePath : asset.AssetFilePath;
 
                 byte[] headerInfo = new byte[4];
 
@@ -1163,8 +1188,7 @@ namespace Cyvitix.AssetManagement
 
                 version = version.Remove(version.Length - 1, 1);
 
-                fs.Read(ver, 0, 4);
-                lengthFn = BitConverter.ToInt16(ver, 2);
+                lengthFn = fileCount;
 
                 String[] fileNames = new String[lengthFn];
                 int[] lengthFiles = new int[lengthFn];
