@@ -35,6 +35,7 @@ namespace Cyvitix.Extensions
                     {
                         Process p = Process.Start(imFile,param);
                         p.WaitForExit();
+                        p.Close();
                         try
                         {
                             RegistryKey key = Registry.CurrentUser.CreateSubKey(Defs.REGHIVE_APP_ROOT+"\\"+Defs.REGKEY_APP_CONFIG);
