@@ -194,7 +194,7 @@ namespace Cyvitix.AssetManagement
             Thread thumbThread = new Thread(new ThreadStart(GetThumbnails));
             thumbThread.Start();
 
-            String strAssetList = s_AssetsRoot + "AssetList.xml";
+            String strAssetList = s_AssetsRoot + Defs.ASSET_LIST_FILENAME;
 
             // Pre-populate list.
             // Asynchronously run Updates and act on news.
@@ -220,7 +220,7 @@ namespace Cyvitix.AssetManagement
         {
             try
             {
-                HttpWebRequest serverRequest = (HttpWebRequest)WebRequest.Create("http://www.assetserver.example/AssetManager/CheckServerVersion.aspx");
+                HttpWebRequest serverRequest = (HttpWebRequest)WebRequest.Create(Defs.URL_CHECK_SERVER_VERSION);
                 serverRequest.Method = "GET";
                 int serverAssetVersion = 0;
 
@@ -237,7 +237,7 @@ namespace Cyvitix.AssetManagement
                 AppConfig.Instance.LastAssetUpdateCheckAt = DateTime.UtcNow;
 
                 // update assets if current version is older
-                String strAssetList = s_AssetsRoot + "AssetList.xml";
+                String strAssetList = s_AssetsRoot + Defs.ASSET_LIST_FILENAME;
 
                 if (File.Exists(strAssetList))
                 {
@@ -266,7 +266,7 @@ namespace Cyvitix.AssetManagement
 
             try
             {
-                HttpWebRequest assetListRequest = (HttpWebRequest)WebRequest.Create("http://www.assetserver.example/AssetManager/ListAssets.aspx");
+                HttpWebRequest assetListRequest = (HttpWebRequest)WebRequest.Create(Defs.URL_GET_LATEST_ASSET_LIST);
                 assetListRequest.Method = "GET";
                 assetListResponse = assetListRequest.GetResponse();
                 String errCode = assetListResponse.Headers["ERR_CODE"];
@@ -277,7 +277,7 @@ namespace Cyvitix.AssetManagement
                     return;
                 }
 
-                String assetList = s_AssetsRoot + "AssetList.xml";
+                String assetList = s_AssetsRoot + Defs.ASSET_LIST_FILENAME;
 
                 // Copy Data
                 int fileSize = (int)assetListResponse.ContentLength,
@@ -558,8 +558,8 @@ namespace Cyvitix.AssetManagement
                 downloadCount = m_ThumbDownloadList.Count;
             }
 
-            if (downloadCount > 30 &&
-                i_LiveHelperThreadCount < 10)
+            if (downloadCount > Defs.THUMB_THREAD_START_HELPER_ITEM_COUNT &&
+                i_LiveHelperThreadCount < Defs.MAX_DOWNLOAD_HELPER_THREADS)
             {
                 ++i_LiveHelperThreadCount;
                 ThreadPool.QueueUserWorkItem(new WaitCallback(HelperThreadRun));
@@ -585,7 +585,7 @@ namespace Cyvitix.AssetManagement
 
                     if (aInfo == null)
                     {
-                        Thread.Sleep(500);
+                        Thread.Sleep(Defs.THUMB_DOWNLOAD_THREAD_SLEEP);
                         continue;
                     }
 
@@ -652,7 +652,7 @@ namespace Cyvitix.AssetManagement
                 return;
             }
 
-            HttpWebRequest thumbRequest = (HttpWebRequest)WebRequest.Create("http://www.assetserver.example/AssetManager/DownloadThumbnail.aspx");
+            HttpWebRequest thumbRequest = (HttpWebRequest)WebRequest.Create(Defs.URL_GET_ASSET_THUMB);
             thumbRequest.Method = "GET";
             thumbRequest.Headers.Add("ASSET_TYPE", assetType.ToString());
             thumbRequest.Headers.Add("ASSET_GROUP", assetGroup);
@@ -747,7 +747,7 @@ namespace Cyvitix.AssetManagement
 
                     if (tInfo == null)
                     {
-                        Thread.Sleep(500);
+                        Thread.Sleep(Defs.THUMB_DOWNLOAD_THREAD_SLEEP);
                         continue;
                     }
 
@@ -886,7 +886,7 @@ namespace Cyvitix.AssetManagement
 
             // Everything the saved list still names.
             XmlDocument doc = new XmlDocument();
-            doc.Load(s_AssetsRoot + "AssetList.xml");
+            doc.Load(s_AssetsRoot + Defs.ASSET_LIST_FILENAME);
             foreach (XmlElement xe in doc.GetElementsByTagName("ASSET"))
                 inets[xe.GetAttribute("id")] = xe.GetAttribute("id");
             foreach (XmlElement xe in doc.GetElementsByTagName("ASSET_GROUP"))
@@ -993,7 +993,7 @@ namespace Cyvitix.AssetManagement
                 
                 try
                 {
-                    HttpWebRequest customRequest = (HttpWebRequest)WebRequest.Create("http://www.assetserver.example/AssetManager/GetAsset.aspx");
+                    HttpWebRequest customRequest = (HttpWebRequest)WebRequest.Create(Defs.URL_GET_ASSET);
                     customRequest.Method = "GET";
                     customRequest.Headers.Add("ASSET_TYPE", asset.Type.ToString());
                     customRequest.Headers.Add("ASSET_GROUP", asset.GroupName);
@@ -1117,7 +1117,6 @@ namespace Cyvitix.AssetManagement
 
                 int lzmaFileSize = 0;       // Bytes 8-11
                 int fileCount = 0;          // Bytes 12-15
-                int lengthFn = 0;
                 byte[] ver = new byte[4];  // Bytes 16-19
 
                 byte[] terminatorBytes = new byte[4];
@@ -1188,12 +1187,10 @@ namespace Cyvitix.AssetManagement
 
                 version = version.Remove(version.Length - 1, 1);
 
-                lengthFn = fileCount;
+                String[] fileNames = new String[fileCount];
+                int[] lengthFiles = new int[fileCount];
 
-                String[] fileNames = new String[lengthFn];
-                int[] lengthFiles = new int[lengthFn];
-
-                for (int i = 0; i < lengthFn; ++i)
+                for (int i = 0; i < fileCount; ++i)
                 {
                     fs.Read(headerInfo, 0, 4);
 
@@ -1235,7 +1232,7 @@ namespace Cyvitix.AssetManagement
                     Directory.CreateDirectory(assetDir);
                 }
 
-                for (int i = 0; i < lengthFn; i++)
+                for (int i = 0; i < fileCount; i++)
                 {
                     filename = Path.GetFileName(fileNames[i]);
                     fileSize = lengthFiles[i];
