@@ -7,7 +7,6 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Windows.Media;
 
 namespace Cyvitix.Base
@@ -20,7 +19,6 @@ namespace Cyvitix.Base
   /// </summary>
   public class AppConfig : INotifyPropertyChanged
   {
-    private PropertyChangedEventHandler PropertyChanged_;
     private static AppConfig m_Singleton = null;
     private static object m_Lock = new object();
     private string s_SessionID;
@@ -56,45 +54,18 @@ namespace Cyvitix.Base
       }
     }
 
-    public event PropertyChangedEventHandler PropertyChanged
-    {
-      add
-      {
-        // Lock-free subscribe: retry the compare-exchange until no other thread has changed the
-        // delegate in between.
-        PropertyChangedEventHandler changedEventHandler1 = this.PropertyChanged_;
-        PropertyChangedEventHandler changedEventHandler2;
-        do
-        {
-          changedEventHandler2 = changedEventHandler1;
-          changedEventHandler1 = Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChanged_, (PropertyChangedEventHandler) Delegate.Combine((Delegate) changedEventHandler2, (Delegate) value), changedEventHandler2);
-        }
-        while (changedEventHandler1 != changedEventHandler2);
-      }
-      remove
-      {
-        // Lock-free unsubscribe, using the same retry pattern as add.
-        PropertyChangedEventHandler changedEventHandler1 = this.PropertyChanged_;
-        PropertyChangedEventHandler changedEventHandler2;
-        do
-        {
-          changedEventHandler2 = changedEventHandler1;
-          changedEventHandler1 = Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.PropertyChanged_, (PropertyChangedEventHandler) Delegate.Remove((Delegate) changedEventHandler2, (Delegate) value), changedEventHandler2);
-        }
-        while (changedEventHandler1 != changedEventHandler2);
-      }
-    }
+    public event PropertyChangedEventHandler PropertyChanged;
 
     protected void OnPropertyChanged(string propName)
     {
-      if (this.PropertyChanged_ == null)
+      if (this.PropertyChanged == null)
         return;
       PropertyChangedEventArgs e = new PropertyChangedEventArgs(propName);
       // A throwing handler is swallowed here. Handlers after it in the invocation list are not
       // called for that change.
       try
       {
-        this.PropertyChanged_((object) this, e);
+        this.PropertyChanged(this, e);
       }
       catch
       {
@@ -197,17 +168,17 @@ namespace Cyvitix.Base
       this.i_VoiceVolume = -1;
       this.i_AutoScrollSpeed = -1;
       // Null means AnimationsEnabled has not been read from the registry yet.
-      this.b_AnimationsEnabled = new bool?();
+      this.b_AnimationsEnabled = null;
       // Everything here shares one catch. A failure at any step, such as a missing Installation
       // value, skips the rest, and m_Log can stay null. WriteLog and CloseLog then fail inside
       // their own catches, so logging silently does nothing.
       try
       {
-        RegistryKey registryKey1 = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\Installation");
-        this.s_InstallPath = (string) registryKey1.GetValue("InstallationPath");
-        this.m_Guid = new Guid((string) registryKey1.GetValue("InstallationGuid"));
-        this.m_AppVersion = new Version((string) registryKey1.GetValue("InstalledVersion"));
-        registryKey1.Close();
+        RegistryKey installationKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\Installation");
+        this.s_InstallPath = (string) installationKey.GetValue("InstallationPath");
+        this.m_Guid = new Guid((string) installationKey.GetValue("InstallationGuid"));
+        this.m_AppVersion = new Version((string) installationKey.GetValue("InstalledVersion"));
+        installationKey.Close();
         string path = this.s_InstallPath + "Logs\\";
         if (!Directory.Exists(path))
           Directory.CreateDirectory(path);
@@ -238,14 +209,14 @@ namespace Cyvitix.Base
           }
         }
         // A tick-count name is unique per start and can be parsed back by the cleanup above.
-        string path1 = path + DateTime.Now.Ticks.ToString() + ".log";
-        this.m_Log = File.CreateText(path1);
+        string logPath = path + DateTime.Now.Ticks.ToString() + ".log";
+        this.m_Log = File.CreateText(logPath);
         // The version is written as all four parts so logs can be matched to an exact build.
         this.m_Log.WriteLine("ObsaTia (Version " + this.m_AppVersion.ToString(4) + ") - Created " + DateTime.Now.ToString("F"));
         this.m_Log.Flush();
-        RegistryKey registryKey2 = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        object obj = registryKey2.GetValue("SentErrorLog");
-        registryKey2.Close();
+        RegistryKey configKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
+        object obj = configKey.GetValue("SentErrorLog");
+        configKey.Close();
         if (obj is byte[])
         {
           byte[] buffer = (byte[]) obj;
@@ -255,7 +226,7 @@ namespace Cyvitix.Base
             // length-prefixed UTF-8 strings (key, full report). If the blob is truncated or
             // corrupt, the catch keeps the empty dictionary created above, and earlier reports
             // become sendable again.
-            using (BinaryReader reader = new BinaryReader((Stream) new MemoryStream(buffer), Encoding.UTF8))
+            using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer), Encoding.UTF8))
             {
               int count = reader.ReadInt32();
               Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -306,7 +277,7 @@ namespace Cyvitix.Base
         {
           this.m_AppVersion = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\Installation");
-          registryKey.SetValue("InstalledVersion", (object) this.m_AppVersion.ToString(4));
+          registryKey.SetValue("InstalledVersion", this.m_AppVersion.ToString(4));
           registryKey.Close();
           this.OnPropertyChanged(nameof (InstalledVersion));
         }
@@ -320,21 +291,21 @@ namespace Cyvitix.Base
         // The uninstall key must already exist. OpenSubKey returns null otherwise, and Close then
         // throws.
         RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ObsaTia");
-        string version = (string) registryKey.GetValue("DisplayVersion", (object) "");
+        string version = (string) registryKey.GetValue("DisplayVersion", "");
         registryKey.Close();
         if (!string.IsNullOrEmpty(version))
           return new Version(version);
-        return (Version) null;
+        return null;
       }
       set
       {
-        if (value == (Version) null)
+        if (value == null)
           return;
         lock (AppConfig.m_Lock)
         {
           // Opened writable. The same existing-key rule applies.
           RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ObsaTia", true);
-          registryKey.SetValue("DisplayVersion", (object) value.ToString(4));
+          registryKey.SetValue("DisplayVersion", value.ToString(4));
           registryKey.Close();
         }
       }
@@ -347,7 +318,7 @@ namespace Cyvitix.Base
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
         // Booleans are stored as the strings "True" or "False". bool.Parse ignores case, but any
         // other text throws to the caller.
-        bool result = bool.Parse((string) registryKey.GetValue("SendErrors", (object) "true"));
+        bool result = bool.Parse((string) registryKey.GetValue("SendErrors", "true"));
         registryKey.Close();
         return result;
       }
@@ -355,9 +326,8 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          bool flag = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("SendErrors", (object) flag.ToString());
+          registryKey.SetValue("SendErrors", value.ToString());
           registryKey.Close();
           this.OnPropertyChanged(nameof (SendErrorReports));
         }
@@ -369,7 +339,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        string str = (string) registryKey.GetValue("PendingErrRep", (object) "");
+        string str = (string) registryKey.GetValue("PendingErrRep", "");
         registryKey.Close();
         return str;
       }
@@ -383,7 +353,7 @@ namespace Cyvitix.Base
           if (value == null)
             registryKey.DeleteValue("PendingErrRep", false);
           else
-            registryKey.SetValue("PendingErrRep", (object) (value.Length <= 32768 ? value : value.Substring(0, 32768)));
+            registryKey.SetValue("PendingErrRep", value.Length <= 32768 ? value : value.Substring(0, 32768));
           registryKey.Close();
         }
       }
@@ -394,7 +364,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        bool result = bool.Parse((string) registryKey.GetValue("AutoUpdateSet", (object) "true"));
+        bool result = bool.Parse((string) registryKey.GetValue("AutoUpdateSet", "true"));
         registryKey.Close();
         return result;
       }
@@ -402,9 +372,8 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          bool flag = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("AutoUpdateSet", (object) flag.ToString());
+          registryKey.SetValue("AutoUpdateSet", value.ToString());
           registryKey.Close();
           this.OnPropertyChanged(nameof (AutoUpdate));
         }
@@ -416,7 +385,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        string s = (string) registryKey.GetValue("LastUpdateAt", (object) "");
+        string s = (string) registryKey.GetValue("LastUpdateAt", "");
         registryKey.Close();
         // Timestamps are stored as tick strings. With no stored value, the getter returns
         // MinValue.
@@ -428,9 +397,8 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          DateTime dateTime = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("LastUpdateAt", (object) dateTime.Ticks.ToString());
+          registryKey.SetValue("LastUpdateAt", value.Ticks.ToString());
           registryKey.Close();
         }
       }
@@ -441,7 +409,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        string s = (string) registryKey.GetValue("LastAssetUpdate", (object) "");
+        string s = (string) registryKey.GetValue("LastAssetUpdate", "");
         registryKey.Close();
         if (s != "")
           return new DateTime(long.Parse(s));
@@ -451,9 +419,8 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          DateTime dateTime = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("LastAssetUpdate", (object) dateTime.Ticks.ToString());
+          registryKey.SetValue("LastAssetUpdate", value.Ticks.ToString());
           registryKey.Close();
         }
       }
@@ -464,7 +431,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        bool result = bool.Parse((string) registryKey.GetValue("UpdatePending", (object) "false"));
+        bool result = bool.Parse((string) registryKey.GetValue("UpdatePending", "false"));
         registryKey.Close();
         return result;
       }
@@ -472,9 +439,8 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          bool flag = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("UpdatePending", (object) flag.ToString());
+          registryKey.SetValue("UpdatePending", value.ToString());
           registryKey.Close();
           this.OnPropertyChanged(nameof (UpdatePending));
         }
@@ -486,11 +452,11 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        string version = (string) registryKey.GetValue("PendingVer", (object) "");
+        string version = (string) registryKey.GetValue("PendingVer", "");
         registryKey.Close();
         // An empty stored value means no pending version, and the getter returns null.
         if (version == "")
-          return (Version) null;
+          return null;
         return new Version(version);
       }
       set
@@ -499,8 +465,8 @@ namespace Cyvitix.Base
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
           // A null value removes the stored entry instead of writing an empty one.
-          if (value != (Version) null)
-            registryKey.SetValue("PendingVer", (object) value.ToString());
+          if (value != null)
+            registryKey.SetValue("PendingVer", value.ToString());
           else
             registryKey.DeleteValue("PendingVer", false);
           registryKey.Close();
@@ -522,7 +488,7 @@ namespace Cyvitix.Base
           byte[] bytes = this.Decrypt(enc, 0, enc.Length);
           return Encoding.ASCII.GetString(bytes);
         }
-        return (string) null;
+        return null;
       }
       set
       {
@@ -539,7 +505,7 @@ namespace Cyvitix.Base
           {
             byte[] bytes = Encoding.ASCII.GetBytes(value);
             byte[] buffer = this.Encrypt(bytes, 0, bytes.Length);
-            registryKey.SetValue("ConData_fb", (object) buffer, RegistryValueKind.Binary);
+            registryKey.SetValue("ConData_fb", buffer, RegistryValueKind.Binary);
           }
           registryKey.Close();
         }
@@ -559,7 +525,7 @@ namespace Cyvitix.Base
           byte[] bytes = this.Decrypt(enc, 0, enc.Length);
           return Encoding.ASCII.GetString(bytes);
         }
-        return (string) null;
+        return null;
       }
       set
       {
@@ -576,7 +542,7 @@ namespace Cyvitix.Base
           {
             byte[] bytes = Encoding.ASCII.GetBytes(value);
             byte[] buffer = this.Encrypt(bytes, 0, bytes.Length);
-            registryKey.SetValue("ConData_tw", (object) buffer, RegistryValueKind.Binary);
+            registryKey.SetValue("ConData_tw", buffer, RegistryValueKind.Binary);
           }
           registryKey.Close();
         }
@@ -588,7 +554,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\Installation");
-        string str = (string) registryKey.GetValue("InstallSource", (object) "");
+        string str = (string) registryKey.GetValue("InstallSource", "");
         registryKey.Close();
         return str;
       }
@@ -597,7 +563,7 @@ namespace Cyvitix.Base
         lock (AppConfig.m_Lock)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\Installation");
-          registryKey.SetValue("InstallSource", (object) value);
+          registryKey.SetValue("InstallSource", value);
           registryKey.Close();
         }
       }
@@ -608,7 +574,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        string str = (string) registryKey.GetValue("Serial", (object) "");
+        string str = (string) registryKey.GetValue("Serial", "");
         registryKey.Close();
         return str;
       }
@@ -617,7 +583,7 @@ namespace Cyvitix.Base
         lock (AppConfig.m_Lock)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("Serial", (object) value);
+          registryKey.SetValue("Serial", value);
           registryKey.Close();
         }
       }
@@ -629,7 +595,7 @@ namespace Cyvitix.Base
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
         // The value is expected as a DWORD. A value of another registry kind makes the cast throw.
-        int num = (int) registryKey.GetValue("TotalInvocations", (object) 0);
+        int num = (int) registryKey.GetValue("TotalInvocations", 0);
         registryKey.Close();
         return num;
       }
@@ -638,7 +604,7 @@ namespace Cyvitix.Base
         lock (AppConfig.m_Lock)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("TotalInvocations", (object) value);
+          registryKey.SetValue("TotalInvocations", value);
           registryKey.Close();
         }
       }
@@ -649,7 +615,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        int num = (int) registryKey.GetValue("TotalAbnormalTerminations", (object) 0);
+        int num = (int) registryKey.GetValue("TotalAbnormalTerminations", 0);
         registryKey.Close();
         return num;
       }
@@ -658,7 +624,7 @@ namespace Cyvitix.Base
         lock (AppConfig.m_Lock)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("TotalAbnormalTerminations", (object) value);
+          registryKey.SetValue("TotalAbnormalTerminations", value);
           registryKey.Close();
         }
       }
@@ -668,22 +634,19 @@ namespace Cyvitix.Base
     {
       get
       {
-        byte[] bytes = (byte[]) null;
-        int index;
-        lock ((object) this.m_FeatureStatInfo)
+        byte[] bytes = null;
+        lock (this.m_FeatureStatInfo)
         {
           // This export uses 8 bytes per topic (TopicNo, UsageCount) with no read flag. For
           // example, 3 topics give 24 bytes. It is not the same layout as the stored FeatureBlock.
           bytes = new byte[this.m_FeatureStatInfo.Values.Count * 8];
-          index = 0;
+          int index = 0;
           foreach (FeatureStatInfo featureStatInfo in this.m_FeatureStatInfo.Values)
           {
-            byte[] numArray1 = BitConverter.GetBytes(featureStatInfo.TopicNo);
-            byte[] numArray2 = BitConverter.GetBytes(featureStatInfo.UsageCount);
-            Buffer.BlockCopy((Array) numArray1, 0, (Array) bytes, index, 4);
-            int num1 = index + 4;
-            Buffer.BlockCopy((Array) numArray2, 0, (Array) bytes, num1, 4);
-            index = num1 + 4;
+            Buffer.BlockCopy(BitConverter.GetBytes(featureStatInfo.TopicNo), 0, bytes, index, 4);
+            index += 4;
+            Buffer.BlockCopy(BitConverter.GetBytes(featureStatInfo.UsageCount), 0, bytes, index, 4);
+            index += 4;
           }
         }
         return bytes;
@@ -695,7 +658,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        bool result = bool.Parse((string) registryKey.GetValue("ShowTray", (object) "true"));
+        bool result = bool.Parse((string) registryKey.GetValue("ShowTray", "true"));
         registryKey.Close();
         return result;
       }
@@ -703,9 +666,8 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          bool flag = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("ShowTray", (object) flag.ToString());
+          registryKey.SetValue("ShowTray", value.ToString());
           registryKey.Close();
           this.OnPropertyChanged(nameof (ShowInSystemTray));
         }
@@ -729,7 +691,7 @@ namespace Cyvitix.Base
           // The Run entry points at the QuickLaunch executable under the install path. Its
           // presence alone is what the getter reports.
           if (value)
-            registryKey.SetValue("ObsaTia", (object) (this.s_InstallPath + "Current Version\\ObsaTia.QuickLaunch.exe"));
+            registryKey.SetValue("ObsaTia", this.s_InstallPath + "Current Version\\ObsaTia.QuickLaunch.exe");
           else
             registryKey.DeleteValue("ObsaTia", false);
           registryKey.Close();
@@ -742,7 +704,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        bool result = bool.Parse((string) registryKey.GetValue("AutoSyncRemovableDrives", (object) "true"));
+        bool result = bool.Parse((string) registryKey.GetValue("AutoSyncRemovableDrives", "true"));
         registryKey.Close();
         return result;
       }
@@ -750,9 +712,8 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          bool flag = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("AutoSyncRemovableDrives", (object) flag.ToString());
+          registryKey.SetValue("AutoSyncRemovableDrives", value.ToString());
           registryKey.Close();
         }
       }
@@ -763,7 +724,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        bool result = bool.Parse((string) registryKey.GetValue("PrefferredDVDPlayback", (object) "false"));
+        bool result = bool.Parse((string) registryKey.GetValue("PrefferredDVDPlayback", "false"));
         registryKey.Close();
         return result;
       }
@@ -771,9 +732,8 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          bool flag = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("PrefferredDVDPlayback", (object) flag.ToString());
+          registryKey.SetValue("PrefferredDVDPlayback", value.ToString());
           registryKey.Close();
         }
       }
@@ -784,7 +744,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        int num = (int) registryKey.GetValue("ThemeColor", (object) 0);
+        int num = (int) registryKey.GetValue("ThemeColor", 0);
         registryKey.Close();
         byte[] bytes = BitConverter.GetBytes(num);
         // The bytes are taken in the same order the setter packs them (A, R, G, B), so a colour
@@ -804,7 +764,7 @@ namespace Cyvitix.Base
             value.G,
             value.B
           };
-          registryKey.SetValue("ThemeColor", (object) BitConverter.ToInt32(bytes, 0));
+          registryKey.SetValue("ThemeColor", BitConverter.ToInt32(bytes, 0));
           registryKey.Close();
           this.OnPropertyChanged(nameof (ThemeColor));
         }
@@ -818,7 +778,7 @@ namespace Cyvitix.Base
         if (this.i_VoiceVolume < 0)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          this.i_VoiceVolume = (int) registryKey.GetValue("VoiceVol", (object) 0);
+          this.i_VoiceVolume = (int) registryKey.GetValue("VoiceVol", 0);
           registryKey.Close();
         }
         return this.i_VoiceVolume;
@@ -835,7 +795,7 @@ namespace Cyvitix.Base
         lock (AppConfig.m_Lock)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("VoiceVol", (object) this.i_VoiceVolume);
+          registryKey.SetValue("VoiceVol", this.i_VoiceVolume);
           registryKey.Close();
           this.OnPropertyChanged(nameof (VoiceVolume));
         }
@@ -849,7 +809,7 @@ namespace Cyvitix.Base
         if (this.i_AutoScrollSpeed < 0)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          this.i_AutoScrollSpeed = (int) registryKey.GetValue("AutoScrollSpeed", (object) 0);
+          this.i_AutoScrollSpeed = (int) registryKey.GetValue("AutoScrollSpeed", 0);
           registryKey.Close();
         }
         return this.i_AutoScrollSpeed;
@@ -866,7 +826,7 @@ namespace Cyvitix.Base
         lock (AppConfig.m_Lock)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("AutoScrollSpeed", (object) this.i_AutoScrollSpeed);
+          registryKey.SetValue("AutoScrollSpeed", this.i_AutoScrollSpeed);
           registryKey.Close();
           this.OnPropertyChanged(nameof (AutoScrollSpeed));
         }
@@ -880,7 +840,7 @@ namespace Cyvitix.Base
         if (!this.b_AnimationsEnabled.HasValue)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          this.b_AnimationsEnabled = new bool?(bool.Parse((string) registryKey.GetValue("AnimationsEnabled", (object) "true")));
+          this.b_AnimationsEnabled = bool.Parse((string) registryKey.GetValue("AnimationsEnabled", "true"));
           registryKey.Close();
         }
         return this.b_AnimationsEnabled.Value;
@@ -889,9 +849,9 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          this.b_AnimationsEnabled = new bool?(value);
+          this.b_AnimationsEnabled = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("AnimationsEnabled", (object) this.b_AnimationsEnabled.Value);
+          registryKey.SetValue("AnimationsEnabled", this.b_AnimationsEnabled.Value);
           registryKey.Close();
           this.OnPropertyChanged(nameof (AnimationsEnabled));
         }
@@ -914,7 +874,7 @@ namespace Cyvitix.Base
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
         // Defaults under local application data unless WorkingFolderRoot overrides it.
         string str = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\ObteRix\\ObsaTia\\WorkingDir\\";
-        string s = (string) registryKey.GetValue("WorkingFolderRoot", (object) str);
+        string s = (string) registryKey.GetValue("WorkingFolderRoot", str);
         registryKey.Close();
         return s;
       }
@@ -923,7 +883,7 @@ namespace Cyvitix.Base
         lock (AppConfig.m_Lock)
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("WorkingFolderRoot", (object) value);
+          registryKey.SetValue("WorkingFolderRoot", value);
           registryKey.Close();
         }
       }
@@ -934,11 +894,11 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        string str = (string) registryKey.GetValue("RecentFiles", (object) "");
+        string str = (string) registryKey.GetValue("RecentFiles", "");
         registryKey.Close();
         // Paths are joined with '|', and the setter leaves a trailing '|'. RemoveEmptyEntries
         // drops the empty piece it creates. A path containing '|' would be split apart.
-        string[] strArray = str.Split(new char[1]{ '|' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] strArray = str.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
         List<string> stringList = new List<string>(strArray.Length);
         foreach (string path in strArray)
           stringList.Add(path);
@@ -952,7 +912,7 @@ namespace Cyvitix.Base
           foreach (string path in value)
             str = str + path + "|";
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("RecentFiles", (object) str);
+          registryKey.SetValue("RecentFiles", str);
           registryKey.Close();
         }
       }
@@ -963,7 +923,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        int num = (int) registryKey.GetValue("MaxRecentFileCnt", (object) 10);
+        int num = (int) registryKey.GetValue("MaxRecentFileCnt", 10);
         registryKey.Close();
         return num;
       }
@@ -973,7 +933,7 @@ namespace Cyvitix.Base
         {
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
           // Forced to DWORD so the getter's int cast matches.
-          registryKey.SetValue("MaxRecentFileCnt", (object) value, RegistryValueKind.DWord);
+          registryKey.SetValue("MaxRecentFileCnt", value, RegistryValueKind.DWord);
           registryKey.Close();
           this.OnPropertyChanged(nameof (MaxRecentFiles));
         }
@@ -986,7 +946,7 @@ namespace Cyvitix.Base
       {
         // Writes are serialised on the writer itself and flushed at once, so the file is current
         // if the process dies.
-        lock ((object) this.m_Log)
+        lock (this.m_Log)
         {
           this.m_Log.WriteLine(line);
           this.m_Log.Flush();
@@ -1003,7 +963,7 @@ namespace Cyvitix.Base
       {
         // After Close, later WriteLog calls throw inside their catch, so lines written after this
         // point are lost.
-        lock ((object) this.m_Log)
+        lock (this.m_Log)
           this.m_Log.Close();
       }
       catch
@@ -1014,7 +974,7 @@ namespace Cyvitix.Base
     public string LogAppTerminating(Exception e)
     {
       if (e == null)
-        return (string) null;
+        return null;
       // The "CRITICAL_ERROR" prefix is what SendError checks to add the CRITICAL header. This
       // method only logs; the caller decides whether to send.
       string str = "CRITICAL_ERROR: " + e.GetType().Name + " - " + e.Message + " - " + e.Source + "\r\nStack: " + e.StackTrace;
@@ -1041,7 +1001,7 @@ namespace Cyvitix.Base
       // Network failures are only logged locally, never posted.
       if (e is WebException)
         return;
-      this.SendError((object) str);
+      this.SendError(str);
     }
 
     public void LogError(Exception e, string assetListVersion)
@@ -1065,7 +1025,7 @@ namespace Cyvitix.Base
       // Network failures are only logged locally, never posted.
       if (e is WebException)
         return;
-      this.SendError((object) str);
+      this.SendError(str);
     }
 
     public byte[] Decrypt(byte[] enc, int startPos, int len)
@@ -1084,7 +1044,7 @@ namespace Cyvitix.Base
     {
       try
       {
-        int num = 0;
+        bool isCritical = false;
         // Nothing is sent when reporting is turned off or the state is not a string. The setting
         // is read from the registry on each call.
         if (!this.SendErrorReports || !(state is string))
@@ -1095,23 +1055,22 @@ namespace Cyvitix.Base
         // IndexOf -1, Substring throws, and the outer catch drops the report unsent.
         string key = str.Substring(0, str.IndexOf("\r\nStack:"));
         if (str.StartsWith("CRITICAL_ERROR"))
-          num = 1;
+          isCritical = true;
         if (this.m_SentErrorList.ContainsKey(key))
           return;
         Process currentProcess = Process.GetCurrentProcess();
         // Uptime in whole seconds since process start, which is included in the report header.
         int totalSeconds = (int) (DateTime.Now - currentProcess.StartTime).TotalSeconds;
-        string s = "[ObsaTia - " + (object) AppConfig.Instance.InstalledVersion + "]\r\n[App Context: OS=" + Environment.OSVersion.VersionString + " WORKINGSET=" + currentProcess.WorkingSet64.ToString() + " VIRTUAL=" + currentProcess.VirtualMemorySize64.ToString() + " PROCTIME=" + (object) currentProcess.TotalProcessorTime + " UPTIME=" + (object) totalSeconds + "]\r\n" + str;
+        string s = "[ObsaTia - " + AppConfig.Instance.InstalledVersion + "]\r\n[App Context: OS=" + Environment.OSVersion.VersionString + " WORKINGSET=" + currentProcess.WorkingSet64.ToString() + " VIRTUAL=" + currentProcess.VirtualMemorySize64.ToString() + " PROCTIME=" + currentProcess.TotalProcessorTime + " UPTIME=" + totalSeconds + "]\r\n" + str;
         byte[] bytes = Encoding.ASCII.GetBytes(s);
-        HttpWebRequest httpWebRequest = WebRequest.Create("http://errors.example/AppScripts/SendError.aspx") as HttpWebRequest;
-        httpWebRequest.Method = "POST";
-        httpWebRequest.ContentLength = (long) bytes.Length;
-        httpWebRequest.ContentType = "application/x-www-form-urlencoded";
-        HttpWebRequest request = httpWebRequest;
+        HttpWebRequest request = WebRequest.Create("http://errors.example/AppScripts/SendError.aspx") as HttpWebRequest;
+        request.Method = "POST";
+        request.ContentLength = bytes.Length;
+        request.ContentType = "application/x-www-form-urlencoded";
         request.Headers.Add("INST_ID", AppConfig.Instance.InstallationGuid.ToString());
         request.Headers.Add("APP_VERSION", AppConfig.Instance.InstalledVersion.ToString());
         // Marks reports whose text starts with "CRITICAL_ERROR".
-        if (num != 0)
+        if (isCritical)
           request.Headers.Add("CRITICAL", "TRUE");
         Stream requestStream = request.GetRequestStream();
         requestStream.Write(bytes, 0, bytes.Length);
@@ -1119,7 +1078,7 @@ namespace Cyvitix.Base
         request.GetResponse().Close();
         // The key is recorded only after the server has answered. Any failure before this point
         // leaves it unrecorded, so the same error may be sent again later.
-        lock ((object) this.m_SentErrorList)
+        lock (this.m_SentErrorList)
           this.m_SentErrorList[key] = str;
         // Persisting here lets the constructor reload the list, so a report is not re-sent after a
         // restart.
@@ -1134,7 +1093,7 @@ namespace Cyvitix.Base
     {
       // Runs under m_Lock and the dictionary's own lock while the dictionary is being enumerated.
       lock (AppConfig.m_Lock)
-      lock ((object) this.m_SentErrorList)
+      lock (this.m_SentErrorList)
       {
         MemoryStream memoryStream = new MemoryStream();
         BinaryWriter writer = new BinaryWriter((Stream) memoryStream, Encoding.UTF8);
@@ -1150,7 +1109,7 @@ namespace Cyvitix.Base
         if (buf == null)
           return;
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        registryKey.SetValue("SentErrorLog", (object) buf);
+        registryKey.SetValue("SentErrorLog", buf);
         registryKey.Close();
       }
     }
@@ -1160,7 +1119,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        bool result = bool.Parse((string) registryKey.GetValue("AutoLogin", (object) "false"));
+        bool result = bool.Parse((string) registryKey.GetValue("AutoLogin", "false"));
         // This getter has side effects. When auto-login is on, it decrypts ALData and fills the
         // cached login fields. Two '|' parts mean user plus password, and only an MD5 hash of the
         // password is kept. One part means a social account ID. Any other count leaves the cached
@@ -1171,7 +1130,7 @@ namespace Cyvitix.Base
           if (obj is byte[])
           {
             byte[] enc = obj as byte[];
-            string[] strArray = Encoding.ASCII.GetString(this.Decrypt(enc, 0, enc.Length)).Split(new char[1]{ '|' });
+            string[] strArray = Encoding.ASCII.GetString(this.Decrypt(enc, 0, enc.Length)).Split('|');
             if (strArray != null && strArray.Length == 2)
             {
               this.s_LoginUser = strArray[0];
@@ -1200,10 +1159,10 @@ namespace Cyvitix.Base
       lock (AppConfig.m_Lock)
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        registryKey.SetValue("AutoLogin", (object) "true");
+        registryKey.SetValue("AutoLogin", "true");
         byte[] bytes = Encoding.ASCII.GetBytes(s);
         byte[] buffer = this.Encrypt(bytes, 0, bytes.Length);
-        registryKey.SetValue("ALData", (object) buffer, RegistryValueKind.Binary);
+        registryKey.SetValue("ALData", buffer, RegistryValueKind.Binary);
         registryKey.Close();
       }
       // Raised after the lock is released, so handlers run outside m_Lock.
@@ -1215,7 +1174,7 @@ namespace Cyvitix.Base
       lock (AppConfig.m_Lock)
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        registryKey.SetValue("AutoLogin", (object) "false");
+        registryKey.SetValue("AutoLogin", "false");
         registryKey.DeleteValue("ALData", false);
         registryKey.Close();
         // Unlike SetAutoLogin, this raises the change while still holding m_Lock.
@@ -1228,7 +1187,7 @@ namespace Cyvitix.Base
       get
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        bool result = bool.Parse((string) registryKey.GetValue("PromptLinkFBLogin", (object) "true"));
+        bool result = bool.Parse((string) registryKey.GetValue("PromptLinkFBLogin", "true"));
         registryKey.Close();
         return result;
       }
@@ -1236,9 +1195,8 @@ namespace Cyvitix.Base
       {
         lock (AppConfig.m_Lock)
         {
-          bool flag = value;
           RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-          registryKey.SetValue("PromptLinkFBLogin", (object) flag.ToString());
+          registryKey.SetValue("PromptLinkFBLogin", value.ToString());
           registryKey.Close();
         }
       }
@@ -1246,7 +1204,7 @@ namespace Cyvitix.Base
 
     public void SetFeatureHelpReadState(string topicID)
     {
-      FeatureStatInfo featureStatInfo = (FeatureStatInfo) null;
+      FeatureStatInfo featureStatInfo = null;
       // An unknown topic is ignored. Only topics counted or loaded from the registry can be marked
       // read.
       if (!this.m_FeatureStatInfo.ContainsKey(topicID))
@@ -1264,7 +1222,7 @@ namespace Cyvitix.Base
 
     public void IncrementFeatureUsageCount(string topicID)
     {
-      FeatureStatInfo featureStatInfo = (FeatureStatInfo) null;
+      FeatureStatInfo featureStatInfo = null;
       if (this.m_FeatureStatInfo.ContainsKey(topicID))
         featureStatInfo = this.m_FeatureStatInfo[topicID];
       else
@@ -1278,67 +1236,60 @@ namespace Cyvitix.Base
 
     private void PackFeatureStats()
     {
-      byte[] numArray = (byte[]) null;
-      int index;
-      lock ((object) this.m_FeatureStatInfo)
+      byte[] featureBlock = null;
+      lock (this.m_FeatureStatInfo)
       {
         // Each stored record is 9 bytes: TopicNo (4), UsageCount (4) and an IsRead flag (1), in
         // machine byte order. For example, 3 topics give 27 bytes. UnpackFeatureStats reads the
         // same layout back, so the two must change together.
-        numArray = new byte[this.m_FeatureStatInfo.Values.Count * 9];
-        index = 0;
+        featureBlock = new byte[this.m_FeatureStatInfo.Values.Count * 9];
+        int index = 0;
         foreach (FeatureStatInfo featureStatInfo in this.m_FeatureStatInfo.Values)
         {
-          byte[] numArray1 = BitConverter.GetBytes(featureStatInfo.TopicNo);
-          byte[] numArray2 = BitConverter.GetBytes(featureStatInfo.UsageCount);
-          Buffer.BlockCopy((Array) numArray1, 0, (Array) numArray, index, 4);
-          int index1 = index + 4;
-          Buffer.BlockCopy((Array) numArray2, 0, (Array) numArray, index1, 4);
-          int num = index1 + 4;
-          numArray[num] = !featureStatInfo.IsRead ? (byte) 0 : (byte) 1;
-          index = num + 1;
+          Buffer.BlockCopy(BitConverter.GetBytes(featureStatInfo.TopicNo), 0, featureBlock, index, 4);
+          index += 4;
+          Buffer.BlockCopy(BitConverter.GetBytes(featureStatInfo.UsageCount), 0, featureBlock, index, 4);
+          index += 4;
+          featureBlock[index++] = !featureStatInfo.IsRead ? (byte) 0 : (byte) 1;
         }
       }
       // With no topics, nothing is written, so an older FeatureBlock stays in the registry as it
       // was.
-      if (numArray == null || numArray.Length <= 0)
+      if (featureBlock == null || featureBlock.Length <= 0)
         return;
       lock (AppConfig.m_Lock)
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        registryKey.SetValue("FeatureBlock", (object) numArray, RegistryValueKind.Binary);
+        registryKey.SetValue("FeatureBlock", featureBlock, RegistryValueKind.Binary);
         registryKey.Close();
       }
     }
 
     private void UnpackFeatureStats()
     {
-      object obj = (object) null;
+      object obj = null;
       lock (AppConfig.m_Lock)
       {
         RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\ObteRix\\ObsaTia\\AppConfig");
-        obj = registryKey.GetValue("FeatureBlock", (object) null);
+        obj = registryKey.GetValue("FeatureBlock", null);
         registryKey.Close();
       }
       if (!(obj is byte[]))
         return;
-      byte[] numArray = obj as byte[];
+      byte[] featureBlock = obj as byte[];
       int index = 0;
       // This assumes the blob length is a multiple of 9. A short tail makes BitConverter throw,
       // which the constructor's catch absorbs. Records read before that point stay loaded.
-      while (index < numArray.Length)
+      while (index < featureBlock.Length)
       {
-        uint topicNumber = BitConverter.ToUInt32(numArray, index);
-        int index1 = index + 4;
+        uint topicNumber = BitConverter.ToUInt32(featureBlock, index);
+        index += 4;
         FeatureStatInfo featureStatInfo = new FeatureStatInfo(topicNumber);
-        featureStatInfo.UsageCount = BitConverter.ToUInt32(numArray, index1);
-        int num = index1 + 4;
-        int index2 = num + 1;
-        int num1 = (int) numArray[num];
-        featureStatInfo.IsRead = num1 != 0;
+        featureStatInfo.UsageCount = BitConverter.ToUInt32(featureBlock, index);
+        index += 4;
+        featureStatInfo.IsRead = featureBlock[index++] != 0;
         // Add throws on a duplicate TopicID, so the stored block must hold each topic once.
         this.m_FeatureStatInfo.Add(featureStatInfo.TopicID, featureStatInfo);
-        index = index2;
       }
     }
   }
