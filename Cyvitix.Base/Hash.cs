@@ -7,8 +7,7 @@ using System.IO;
 namespace Cyvitix.Base
 {
     /// <summary>
-    /// Despite the file name, the algorithm is SHA-256, with a 256-bit HashSize and 32-byte
-    /// results.
+    /// The algorithm is SHA-256, with a 256-bit HashSize and 32-byte results.
     /// </summary>
     public static class Hash
     {
