@@ -326,7 +326,7 @@ namespace Cyvitix.AssetManagement
             // Get local version
             XmlDocument doc = new XmlDocument();
             doc.Load(assetListPath);
-            s_Version = ((XmlElement)doc.DocumentElement).GetAttribute("version");
+            s_Version = doc.DocumentElement.GetAttribute("version");
 
             // Processing the list.
             XmlNodeList assetTypeNodeList = doc.GetElementsByTagName("ASSET_TYPE");

@@ -177,7 +177,7 @@ namespace Cyvitix.Base
 
             if (binfo[ipos] > 0)
             {
-                comp = new byte[(int) binfo[ipos++]];
+                comp = new byte[binfo[ipos++]];
                 Buffer.BlockCopy(binfo, ipos, comp, 0, comp.Length);
                 r.Exponent = comp;
                 ipos += comp.Length;
@@ -190,7 +190,7 @@ namespace Cyvitix.Base
 
             if (binfo[ipos] > 0)
             {
-                comp = new byte[(int) binfo[ipos++]];
+                comp = new byte[binfo[ipos++]];
                 Buffer.BlockCopy(binfo, ipos, comp, 0, comp.Length);
                 r.Modulus = comp;
                 ipos += comp.Length;
@@ -203,7 +203,7 @@ namespace Cyvitix.Base
 
             if (binfo[ipos] > 0)
             {
-                comp = new byte[(int) binfo[ipos++]];
+                comp = new byte[binfo[ipos++]];
                 Buffer.BlockCopy(binfo, ipos, comp, 0, comp.Length);
                 r.D = comp;
                 ipos += comp.Length;
@@ -216,7 +216,7 @@ namespace Cyvitix.Base
 
             if (binfo[ipos] > 0)
             {
-                comp = new byte[(int) binfo[ipos++]];
+                comp = new byte[binfo[ipos++]];
                 Buffer.BlockCopy(binfo, ipos, comp, 0, comp.Length);
                 r.DP = comp;
                 ipos += comp.Length;
@@ -230,7 +230,7 @@ namespace Cyvitix.Base
             
             if (binfo[ipos] > 0)
             {
-                comp = new byte[(int) binfo[ipos++]];
+                comp = new byte[binfo[ipos++]];
                 Buffer.BlockCopy(binfo, ipos, comp, 0, comp.Length);
                 r.DQ = comp;
                 ipos += comp.Length;
@@ -243,7 +243,7 @@ namespace Cyvitix.Base
 
             if (binfo[ipos] > 0)
             {
-                comp = new byte[(int) binfo[ipos++]];
+                comp = new byte[binfo[ipos++]];
                 Buffer.BlockCopy(binfo, ipos, comp, 0, comp.Length);
                 r.InverseQ = comp;
                 ipos += comp.Length;
@@ -256,7 +256,7 @@ namespace Cyvitix.Base
 
             if (binfo[ipos] > 0)
             {
-                comp = new byte[(int) binfo[ipos++]];
+                comp = new byte[binfo[ipos++]];
                 Buffer.BlockCopy(binfo, ipos, comp, 0, comp.Length);
                 r.P = comp;
                 ipos += comp.Length;
@@ -269,7 +269,7 @@ namespace Cyvitix.Base
 
             if (binfo[ipos] > 0)
             {
-                comp = new byte[(int) binfo[ipos++]];
+                comp = new byte[binfo[ipos++]];
                 Buffer.BlockCopy(binfo, ipos, comp, 0, comp.Length);
                 r.Q = comp;
                 ipos += comp.Length;

@@ -80,7 +80,7 @@ namespace Cyvitix.Base
                 Buffer.BlockCopy(m_Pubkey.Exponent, 0, carray, pos, m_Pubkey.Exponent.Length);
                 pos += m_Pubkey.Exponent.Length;
             } else
-            { carray[pos++] = (byte) 0;
+            { carray[pos++] = 0;
             }
 
             if (m_Pubkey.Modulus != null)
@@ -88,7 +88,7 @@ namespace Cyvitix.Base
                 Buffer.BlockCopy(m_Pubkey.Modulus, 0, carray, pos, m_Pubkey.Modulus.Length);
                 pos += m_Pubkey.Modulus.Length;
             } else
-            { carray[pos++] = (byte) 0;
+            { carray[pos++] = 0;
             }
 
             info.AddValue("A", carray);
