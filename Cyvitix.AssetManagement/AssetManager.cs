@@ -882,22 +882,22 @@ namespace Cyvitix.AssetManagement
         {
             List<AssetGroup> grps = new List<AssetGroup>();
             List<Asset> assets = new List<Asset>();
-            Dictionary<string, string> inets = new Dictionary<string, string>();
+            Dictionary<string, string> listedNames = new Dictionary<string, string>();
 
             // Everything the saved list still names.
             XmlDocument doc = new XmlDocument();
             doc.Load(s_AssetsRoot + Defs.ASSET_LIST_FILENAME);
             foreach (XmlElement xe in doc.GetElementsByTagName("ASSET"))
-                inets[xe.GetAttribute("id")] = xe.GetAttribute("id");
+                listedNames[xe.GetAttribute("id")] = xe.GetAttribute("id");
             foreach (XmlElement xe in doc.GetElementsByTagName("ASSET_GROUP"))
-                inets[xe.GetAttribute("name")] = xe.GetAttribute("name");
+                listedNames[xe.GetAttribute("name")] = xe.GetAttribute("name");
 
             assets.Clear();
             lock (m_HelpPanels)
             {
                 foreach (HelpPanel h in m_HelpPanels.Values)
                 {
-                    if (!inets.ContainsKey(h.ID))
+                    if (!listedNames.ContainsKey(h.ID))
                         assets.Add(h);
                 }
             }
@@ -912,7 +912,7 @@ namespace Cyvitix.AssetManagement
             {
                 foreach (WindowBackground b in lst_Backgrounds)
                 {
-                    if (!inets.ContainsKey(b.ID))
+                    if (!listedNames.ContainsKey(b.ID))
                         assets.Add(b);
                 }
             }
@@ -927,7 +927,7 @@ namespace Cyvitix.AssetManagement
             {
                 foreach (AdGroup g in lst_AdGroups)
                 {
-                    if (!inets.ContainsKey(g.Name))
+                    if (!listedNames.ContainsKey(g.Name))
                         grps.Add(g);
                 }
             }
@@ -947,7 +947,7 @@ namespace Cyvitix.AssetManagement
                     {
                         foreach (Ad a in g.Ads)
                         {
-                            if (!inets.ContainsKey(a.ID))
+                            if (!listedNames.ContainsKey(a.ID))
                                 assets.Add(a);
                         }
                     }
