@@ -689,8 +689,6 @@ namespace Cyvitix.AssetManagement
                 FileStream fs = File.Create(thumbPath);
                 fs.Write(fileData, 0, fileData.Length);
                 fs.Close();
-
-                thumbResponse.Close();
             }
             finally
             {
@@ -1060,8 +1058,6 @@ namespace Cyvitix.AssetManagement
                         
                         asset.SetDownloadComplete();
                     }
-
-                    downResponse.Close();
                 }
                 catch (Exception err)
                 {
